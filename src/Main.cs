@@ -388,8 +388,6 @@ namespace SignApp
                         g.CopyFromScreen(targetBounds.Location, Point.Empty, targetBounds.Size);
 
                         bmp.MakeTransparent(Color.Black);
-
-                        g.DrawImage(bmp, targetBounds);
                     }
 
                     // Scales the capture to the configured output size. For example, an 800x300
