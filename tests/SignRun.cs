@@ -189,19 +189,19 @@ namespace SignApp.Tests
                 }
             }
 
-            List<string> shown = new List<string>();
             m_App = new Process { StartInfo = psi };
             m_App.OutputDataReceived += (s, e) =>
             {
                 Match m = MessageBoxShow.Match(e.Data ?? "");
                 if (m.Success)
                 {
-                    lock (shown) shown.Add(m.Groups[1].Value);
+                    lock (Messages) Messages.Add(m.Groups[1].Value);
                 }
             };
             m_App.Start();
             m_App.BeginOutputReadLine();
 
+            int answered = 0;
             DateTime end = DateTime.Now.AddSeconds(seconds), nextKey = DateTime.Now.AddSeconds(3);
             while (!m_App.WaitForExit(300))
             {
@@ -209,11 +209,11 @@ namespace SignApp.Tests
                 {
                     return false;
                 }
-                string[] now;
-                lock (shown) now = shown.ToArray();
-                if (now.Length > Messages.Count)
+                int shown;
+                lock (Messages) shown = Messages.Count;
+                if (shown > answered)
                 {
-                    Messages.Add(now[Messages.Count]);
+                    answered++;
                     Thread.Sleep(500);
                     Press(display, "key Return");
                 }
@@ -224,8 +224,8 @@ namespace SignApp.Tests
                     nextKey = DateTime.Now.AddSeconds(2);
                 }
             }
+            // Flushes the output read so far.
             m_App.WaitForExit();
-            lock (shown) Messages.AddRange(shown.Skip(Messages.Count));
             return true;
         }
 
@@ -239,7 +239,7 @@ namespace SignApp.Tests
         private string StartXvfb()
         {
             int n = 90;
-            while (File.Exists("/tmp/.X" + n + "-lock"))
+            while (File.Exists("/tmp/.X" + n + "-lock") || File.Exists("/tmp/.X11-unix/X" + n))
             {
                 n++;
             }
@@ -253,13 +253,16 @@ namespace SignApp.Tests
 
         public void Dispose()
         {
-            foreach (Process p in new[] { m_App, m_Xvfb })
+            if (m_App != null && !m_App.HasExited)
             {
-                if (p != null && !p.HasExited)
-                {
-                    p.Kill();
-                    p.WaitForExit();
-                }
+                m_App.Kill();
+                m_App.WaitForExit();
+            }
+            if (m_Xvfb != null)
+            {
+                // Terminated, not killed, so that it removes its lock and socket.
+                Process.Start("kill", m_Xvfb.Id.ToString()).WaitForExit();
+                m_Xvfb.WaitForExit();
             }
             Directory.Delete(Dir, true);
         }
