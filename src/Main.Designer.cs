@@ -61,7 +61,7 @@ namespace SignApp
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.BackColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.CancelButton = this.button_Ok;
+            this.CancelButton = this.button_close;
             this.ClientSize = new System.Drawing.Size(800, 350);
             this.Controls.Add(this.button_close);
             this.Controls.Add(this.button_Ok);

@@ -383,16 +383,6 @@ namespace SignApp
                 {
                     ImageFormat format;
 
-                    using (Graphics g = Graphics.FromImage(bmp))
-                    {
-                        g.CopyFromScreen(targetBounds.Location, Point.Empty, targetBounds.Size);
-
-                        bmp.MakeTransparent(Color.Black);
-                    }
-
-                    // Scales the capture to the configured output size. For example, an 800x300
-                    // capture becomes 800x350 with the defaults.
-                    Bitmap copybmp = new Bitmap(bmp, m_iSaveImageWidth, m_iSaveImageHeight);
                     // Only exact "bmp"/"BMP" or "jpg"/"JPG" change the format. Any other value,
                     // including mixed case, saves as PNG. The file name's extension is never
                     // adjusted.
@@ -407,7 +397,24 @@ namespace SignApp
                     {
                         format = ImageFormat.Jpeg;
                     }
+
+                    using (Graphics g = Graphics.FromImage(bmp))
+                    {
+                        g.CopyFromScreen(targetBounds.Location, Point.Empty, targetBounds.Size);
+
+                        // The form's background goes and the black ink stays. BMP and JPEG keep no
+                        // transparency and would turn it black, so only a PNG gets one.
+                        if (format.Equals(ImageFormat.Png))
+                        {
+                            bmp.MakeTransparent(BackColor);
+                        }
+                    }
+
+                    // Scales the capture to the configured output size. For example, an 800x300
+                    // capture becomes 800x350 with the defaults.
+                    Bitmap copybmp = new Bitmap(bmp, m_iSaveImageWidth, m_iSaveImageHeight);
                     copybmp.Save(m_strSaveFilename, format);
+                    copybmp.Dispose();
                 }
 
             }
@@ -562,6 +569,7 @@ namespace SignApp
                         g.DrawLine(pen, penPOINT[0], penPOINT[1]);
                         g.DrawLine(pen, penPOINT[1], penPOINT[2]);
                         g.DrawLine(pen, penPOINT[2], penPOINT[3]);
+                        pen.Dispose();
 
                         // Tells FormClosing that there is a signature worth saving.
                         m_bPenHasData = true;
@@ -650,7 +658,7 @@ namespace SignApp
                 //尝试获取设备信息
                 bool bConnected = false;
                 int iRes = func_getDevicestatus(HW_GET_STATUS, ref bConnected);
-                if ((iRes == 0) | bConnected)
+                if ((iRes == 0) | !bConnected)
                 {
                     MessageBox.Show("无设备");
                     this.Close();
@@ -717,6 +725,7 @@ namespace SignApp
                 // The drawing thread is not joined. It sees the flag on its next loop.
                 m_bExitThread = true;
                 m_bDeviceOpened = false;
+                func_closeDevice();
                 if (m_bPenHasData)
                 {
                     GetScreenToPng();

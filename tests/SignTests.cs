@@ -10,7 +10,7 @@ namespace SignApp.Tests
     public class SignTests
     {
         /// <summary>
-        /// Pixels inside r that the pen left: made transparent by the capture, or dark.
+        /// Pixels inside r that the pen left: opaque and dark.
         /// </summary>
         private static int Ink(Bitmap image, Rectangle r)
         {
@@ -21,7 +21,7 @@ namespace SignApp.Tests
                 for (int x = r.Left; x < r.Right; x++)
                 {
                     Color c = image.GetPixel(x, y);
-                    if (c.A < 128 || c.R < 200)
+                    if (c.A >= 128 && c.R < 200)
                     {
                         n++;
                     }
@@ -32,7 +32,7 @@ namespace SignApp.Tests
 
         /// <summary>
         /// Asserts that the saved image has the given size and ink inside band only, at both of
-        /// its ends.
+        /// its ends and across its middle.
         /// </summary>
         private static void AssertStroke(SignRun run, Size size, Rectangle band)
         {
@@ -41,6 +41,7 @@ namespace SignApp.Tests
                 Assert.Equal(size, image.Size);
                 Assert.True(Ink(image, new Rectangle(band.Left, band.Top, 30, band.Height)) > 0);
                 Assert.True(Ink(image, new Rectangle(band.Right - 30, band.Top, 30, band.Height)) > 0);
+                Assert.True(Ink(image, new Rectangle(band.Left + band.Width / 2, band.Top, 1, band.Height)) > 0);
                 Assert.Equal(Ink(image, band), Ink(image, new Rectangle(Point.Empty, image.Size)));
             }
         }
@@ -75,12 +76,13 @@ namespace SignApp.Tests
         }
 
         [Fact]
-        public void EscWithoutStrokeWritesStatusTwoAndSavesNoImage()
+        public void EscWritesStatusZeroAndSavesNoImage()
         {
             using (SignRun run = new SignRun { Key = "Escape" })
             {
+                run.Stroke(new Point(100, 150), new Point(700, 150));
                 Assert.True(run.Run());
-                Assert.Equal("2", run.Status);
+                Assert.Equal("0", run.Status);
                 Assert.False(File.Exists(run.ImagePath));
             }
         }
@@ -115,10 +117,8 @@ namespace SignApp.Tests
                 run.Tap(run.Button(2));
                 Assert.True(run.Run());
                 Assert.Equal(magic, File.ReadAllBytes(run.ImagePath).Take(magic.Length).ToArray());
-                using (Bitmap image = new Bitmap(run.ImagePath))
-                {
-                    Assert.Equal(new Size(400, 175), image.Size);
-                }
+                // Black ink on white in BMP and JPEG too: y 150 becomes 87.
+                AssertStroke(run, new Size(400, 175), new Rectangle(45, 75, 310, 25));
             }
         }
 
