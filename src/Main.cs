@@ -722,8 +722,15 @@ namespace SignApp
             //关闭线程和设备
             if (m_bDeviceOpened)
             {
-                // The drawing thread is not joined. It sees the flag on its next loop.
+                // The drawing thread sees the flag on its next loop, and is waited for so that it
+                // has left the driver before the device closes and the Dll is freed. When the
+                // thread itself tapped Ok or close, it waits in Invoke for this handler, so the wait
+                // ends at the timeout instead.
                 m_bExitThread = true;
+                if (m_DrawingThread != null)
+                {
+                    m_DrawingThread.Join(100);
+                }
                 m_bDeviceOpened = false;
                 func_closeDevice();
                 if (m_bPenHasData)

@@ -4,7 +4,6 @@
  * first line "axisXmax axisYmax maxPressure" (an axis of -1 makes its query answer -1),
  * then one packet a line, "X Y Press".
  */
-#include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <unistd.h>
@@ -19,8 +18,6 @@ typedef struct { int btn, X, Y, Press; } PACKETS;
 
 static FILE *s_pen;
 static int s_axis[2], s_maxPressure;
-/* closeDevice may come from another thread while getPackets reads. */
-static pthread_mutex_t s_lock = PTHREAD_MUTEX_INITIALIZER;
 
 /* No pen file set: no pad attached. */
 int getDeviceInfo(unsigned int nIndex, void *lpOutput)
@@ -60,23 +57,18 @@ int openDevice(void)
 
 int closeDevice(void)
 {
-    pthread_mutex_lock(&s_lock);
     if (s_pen)
         fclose(s_pen);
     s_pen = NULL;
-    pthread_mutex_unlock(&s_lock);
     return 0;
 }
 
 /* One packet a call, paced like a pad; 0 once the pen has gone away. */
 int getPackets(PACKETS *p)
 {
-    int n;
     usleep(5000);
-    pthread_mutex_lock(&s_lock);
-    n = s_pen && fscanf(s_pen, "%d %d %d", &p->X, &p->Y, &p->Press) == 3;
-    pthread_mutex_unlock(&s_lock);
-    if (n)
-        p->btn = p->Press > 0;
-    return n;
+    if (!s_pen || fscanf(s_pen, "%d %d %d", &p->X, &p->Y, &p->Press) != 3)
+        return 0;
+    p->btn = p->Press > 0;
+    return 1;
 }
