@@ -482,9 +482,9 @@ namespace SignApp
             bool first = true;
             // Button rectangles are captured once at thread start. Layout changes made later are
             // not seen by the hit tests.
-            Rectangle move_button_rect = new Rectangle(button_Clear.Location, button_Clear.Size);
-            Rectangle close_button_rect = new Rectangle(button_Ok.Location, button_Ok.Size);
-            Rectangle close_button2_rect = new Rectangle(button_close.Location, button_close.Size);
+            Rectangle clear_button_rect = new Rectangle(button_Clear.Location, button_Clear.Size);
+            Rectangle ok_button_rect = new Rectangle(button_Ok.Location, button_Ok.Size);
+            Rectangle close_button_rect = new Rectangle(button_close.Location, button_close.Size);
             PACKETS c_packets = new PACKETS();
 
             Graphics g = CreateGraphics();
@@ -530,12 +530,12 @@ namespace SignApp
                             penPOINT[0].X = penPOINT[1].X = penPOINT[2].X = penPOINT[3].X = c_packets.X;
                             penPOINT[0].Y = penPOINT[1].Y = penPOINT[2].Y = penPOINT[3].Y = c_packets.Y;
 
-                            if (move_button_rect.Contains(c_packets.X, c_packets.Y))
+                            if (clear_button_rect.Contains(c_packets.X, c_packets.Y))
                             {
                                 ThreadClickButton(button_Clear_Click);
                             }
 
-                            if (close_button_rect.Contains(c_packets.X, c_packets.Y))
+                            if (ok_button_rect.Contains(c_packets.X, c_packets.Y))
                             {
                                 ThreadClickButton(button_Ok_Click);
                                 // The Ok and close handlers close the form, so the thread stops
@@ -544,7 +544,7 @@ namespace SignApp
                                 return;
                             }
 
-                            if (close_button2_rect.Contains(c_packets.X, c_packets.Y))
+                            if (close_button_rect.Contains(c_packets.X, c_packets.Y))
                             {
                                 ThreadClickButton(button_close_Click);
                                 return;
