@@ -31,7 +31,7 @@ namespace SignApp
         private const string STR_NODE_SAVE_FILENAME = "Config/SaveFileName";
         private const string STR_NODE_SAVE_FILE_FORMAT = "Config/SaveFileFormat";
         private const string STR_NODE_SAVE_IMAGE_WIDTH = "Config/SaveImageWidth";
-        private const string STR_NODE_SAVE_IAMGE_HEIGHT = "Config/SaveImageHeight";
+        private const string STR_NODE_SAVE_IMAGE_HEIGHT = "Config/SaveImageHeight";
 
         #endregion
 
@@ -300,10 +300,10 @@ namespace SignApp
                     m_strSaveFileFormat = xml_save_image_format.GetAttribute("Value");
                 }
 
-                XmlElement xml_save_iamge_height = (XmlElement)xml.SelectSingleNode(STR_NODE_SAVE_IAMGE_HEIGHT);
-                if (xml_save_iamge_height != null)
+                XmlElement xml_save_image_height = (XmlElement)xml.SelectSingleNode(STR_NODE_SAVE_IMAGE_HEIGHT);
+                if (xml_save_image_height != null)
                 {
-                    m_iSaveImageHeight = int.Parse(xml_save_iamge_height.GetAttribute("Value"));
+                    m_iSaveImageHeight = int.Parse(xml_save_image_height.GetAttribute("Value"));
                 }
 
                 XmlElement xml_save_image_width = (XmlElement)xml.SelectSingleNode(STR_NODE_SAVE_IMAGE_WIDTH);
@@ -775,12 +775,12 @@ namespace SignApp
                 if(File.Exists(m_config))
                 {
                     xml.Load(m_config);
-                    XmlElement elem_sign_statue = (XmlElement)xml.SelectSingleNode(STR_NODE_SIGN_STATUS);
-                    if (elem_sign_statue != null)
+                    XmlElement elem_sign_status = (XmlElement)xml.SelectSingleNode(STR_NODE_SIGN_STATUS);
+                    if (elem_sign_status != null)
                     {
                         // Only an existing SignStatus node is updated. A missing node is not
                         // created.
-                        elem_sign_statue.SetAttribute("Value", "2");
+                        elem_sign_status.SetAttribute("Value", "2");
                         xml.Save(m_config);
                     }
                     else
@@ -814,10 +814,10 @@ namespace SignApp
                 if (File.Exists(m_config))
                 {
                     xml.Load(m_config);
-                    XmlElement elem_sign_statue = (XmlElement)xml.SelectSingleNode(STR_NODE_SIGN_STATUS);
-                    if (elem_sign_statue != null)
+                    XmlElement elem_sign_status = (XmlElement)xml.SelectSingleNode(STR_NODE_SIGN_STATUS);
+                    if (elem_sign_status != null)
                     {
-                        elem_sign_statue.SetAttribute("Value", "0");
+                        elem_sign_status.SetAttribute("Value", "0");
                         xml.Save(m_config);
                     }
                     else
