@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Threading;
 using System.Xml;
@@ -352,15 +351,15 @@ namespace SignApp
             button_close.Location = new System.Drawing.Point(0, iButtonPointY);
             button_close.Size = new System.Drawing.Size(iButtonWidth, m_iButtonHeight);
             // Integer division, so a height of 50 or 54 both give a 10 point font.
-            button_close.Font = new Font("PMingLiU", (float)(m_iButtonHeight / 5));
+            button_close.Font = new Font("PMingLiU", m_iButtonHeight / 5);
 
             button_Clear.Location = new System.Drawing.Point(iButtonWidth, iButtonPointY);
             button_Clear.Size = new System.Drawing.Size(iButtonWidth, m_iButtonHeight);
-            button_Clear.Font = new Font("PMingLiU", (float)(m_iButtonHeight / 5));
+            button_Clear.Font = new Font("PMingLiU", m_iButtonHeight / 5);
 
             button_Ok.Location = new System.Drawing.Point(iButtonWidth * 2, iButtonPointY);
             button_Ok.Size = new System.Drawing.Size(iButtonWidth, m_iButtonHeight);
-            button_Ok.Font = new Font("PMingLiU", (float)(m_iButtonHeight / 5));
+            button_Ok.Font = new Font("PMingLiU", m_iButtonHeight / 5);
         }
 
         /// <summary>
@@ -429,10 +428,6 @@ namespace SignApp
         /// </summary>
         private int Get_Resolution(uint dir, ref AXIS axis)
         {
-            IntPtr pAxis = Marshal.AllocHGlobal(Marshal.SizeOf(axis));
-
-            Marshal.StructureToPtr(axis, pAxis, true);
-
             int iRes = func_getAXIS(dir, ref axis);
 
             if (iRes == -1)
@@ -448,8 +443,6 @@ namespace SignApp
                     axis.axMax = DEFAULT_AXIS_MAX_Y;
                 }
             }
-
-            Marshal.FreeHGlobal(pAxis);
 
             return iRes;
         }
@@ -600,8 +593,7 @@ namespace SignApp
         private void Main_Load(object sender, EventArgs e)
         {
             // The config file is expected beside the executable.
-            string curHomeDirectory = AppDomain.CurrentDomain.BaseDirectory + "\\" + CONFIG_FILE_NAME;
-            m_config = curHomeDirectory;
+            m_config = AppDomain.CurrentDomain.BaseDirectory + "\\" + CONFIG_FILE_NAME;
             try
             {
                 //加载Dll，获取Module句柄
@@ -699,8 +691,7 @@ namespace SignApp
                 m_bExitThread = false;
                 // Started last, because the thread reads m_TargetBounds, the axes, the pressure
                 // and the button layout set above.
-                ThreadStart ts = new ThreadStart(DrawingThread);
-                m_DrawingThread = new Thread(ts);
+                m_DrawingThread = new Thread(DrawingThread);
                 m_DrawingThread.Start();
 
             }
